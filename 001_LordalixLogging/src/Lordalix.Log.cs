@@ -87,7 +87,7 @@ namespace Lordalix.Logging
         /// </summary>
         private static readonly ILog _log = LogManager.GetLogger(typeof(LoggerClass));
 
-        public Logger(string path, bool loglevel)
+        public Logger(string path = null, bool loglevel = true)
         {
             // true lets Debug, Info, Warn, Error and Fatal reach the file; false keeps only Error
             // and Fatal. The root level stays All, so this appender threshold alone decides what

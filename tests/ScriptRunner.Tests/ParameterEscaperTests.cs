@@ -1,0 +1,21 @@
+using PowerShellScriptRunner;
+using Xunit;
+
+namespace ScriptRunner.Tests
+{
+    public class ParameterEscaperTests
+    {
+        [Theory]
+        [InlineData("-a b;c$d", "-a b`;c`$d")]
+        [InlineData("-a 'x;$y\"z'", "-a 'x;$y\"z'")]
+        [InlineData("-a \"x;$y`z\" ;", "-a \"x;`$y``z\" `;")]
+        [InlineData("a`\"b;", "a``\"b`;")]
+        [InlineData("--x -y", "-`-x -y")]
+        [InlineData("  ", "  ")]
+        [InlineData(null, null)]
+        public void EscapesByQuoteState(string input, string expected)
+        {
+            Assert.Equal(expected, ParameterEscaper.Escape(input));
+        }
+    }
+}
