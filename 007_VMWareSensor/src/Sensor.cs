@@ -323,6 +323,7 @@ namespace VMWareSensor
                          fio.LegalCopyright);
             
             System.Console.WriteLine(rv);
+            System.Console.WriteLine(helptext);
             Environment.Exit(1);
         }
         private static void PrintTest()
