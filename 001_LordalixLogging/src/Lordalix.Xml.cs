@@ -71,7 +71,7 @@ namespace Lordalix.Xml
 
         public List<Result> Results { get; } = new List<Result>();
         public string Text { get; set; }
-        public bool Error { get; set; }
+        public bool Error { get; }
 
         public XElement ToXml()
         {

@@ -10,10 +10,10 @@ namespace Oracle.ManagedDataAccess.Client
     public class OracleConnectionStringBuilder : DbConnectionStringBuilder
     {
         public string DataSource { get => Get("Data Source"); set => this["Data Source"] = value; }
-        public int ConnectionTimeout { get => int.Parse(Get("Connection Timeout") ?? "15"); set => this["Connection Timeout"] = value; }
-        public bool PersistSecurityInfo { get => bool.Parse(Get("Persist Security Info") ?? "false"); set => this["Persist Security Info"] = value; }
-        public string UserID { get => Get("User Id"); set => this["User Id"] = value; }
-        public string Password { get => Get("Password"); set => this["Password"] = value; }
+        public int ConnectionTimeout { set => this["Connection Timeout"] = value; }
+        public bool PersistSecurityInfo { set => this["Persist Security Info"] = value; }
+        public string UserID { set => this["User Id"] = value; }
+        public string Password { set => this["Password"] = value; }
 
         private string Get(string key)
         {
