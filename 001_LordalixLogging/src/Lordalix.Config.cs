@@ -125,7 +125,7 @@ namespace Lordalix.Config
                     return false;
                 }
             }
-            var missing = Items.FirstOrDefault(i => i.Required && i.Value == null);
+            var missing = Items.FirstOrDefault(i => i.Required && (i.Value == null || "".Equals(i.Value)));
             if (missing != null)
             {
                 err = $"Missing required argument -{missing.Key}";

@@ -34,6 +34,7 @@ namespace LordalixTests
         [Theory]
         [InlineData("-host=a -other=1", "Unknown argument")]
         [InlineData("-port=1", "Missing required argument -host")]
+        [InlineData("-host= -port=1", "Missing required argument -host")]
         [InlineData("-host=a -port=x", "not an integer")]
         [InlineData("-host=a -port=70000", "not between 1 and 65535")]
         [InlineData("-host=a -mode=5", "is none of Off, On")]
