@@ -15,7 +15,7 @@ namespace SQLSensorAdv
             foreach (var arg in args)
             {
                 var pair = arg.TrimStart('-').Split(new[] { '=' }, 2);
-                parameters[pair[0]] = pair.Length > 1 ? pair[1] : "";
+                parameters[pair[0].ToLowerInvariant()] = pair.Length > 1 ? pair[1] : "";
             }
             try
             {

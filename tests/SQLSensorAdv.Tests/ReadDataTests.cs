@@ -9,9 +9,11 @@ namespace SQLSensorAdvTests
         [Fact]
         public void PostgreSQLByColumnNumberWithMessageAndRunTimeChannels()
         {
-            var xml = Run(PostgreSQL, "-querytype=ReadData", "-query=select 1 as a, 2.5 as b, 'fine' as c -- a comment",
+            var log = Path.GetTempFileName();
+            var xml = Run(PostgreSQL.Replace("-dbpass=", "-DBPASS="), "-querytype=ReadData", "-query=select 1 as a, 2.5 as b, 'fine' as c -- a comment",
                 "-selectvalue=ColumnId", "-channelids=1|2", "-selectors=0|1", "-isdif=0|-1",
-                "-msgselector=2", "-msgtemplate=state: {0}", "-includeruntime=1");
+                "-msgselector=2", "-msgtemplate=state: {0}", "-includeruntime=1", "-writefile=" + log);
+            Assert.Contains(" dbpass: ***\n", File.ReadAllText(log));
             Assert.Contains("<result><channel>Query Execution Time</channel>", xml);
             Assert.Contains("<result><channel>Affected Rows</channel><value>1</value></result>", xml);
             Assert.Contains("<result><channel>Id 1</channel><value>1</value></result>"
