@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Lordalix.Logging;
 
 
@@ -108,12 +109,12 @@ namespace PowerShellScriptRunner
                     // Since a backtick outside quotes is itself escaped, the previous raw
                     // character is the added backtick's partner. For example "`\"" becomes "``\"",
                     // and the quote still opens a double-quoted section.
-                    if (currentChar == DoubleQuote && previousChar != Backtick) { state = EscapingState.InsideDoubleQuote; return; }
-                    if (currentChar == SingleQuote && previousChar != Backtick) { state = EscapingState.InsideSingleQuote; return; }
+                    if (currentChar == DoubleQuote) { state = EscapingState.InsideDoubleQuote; return; }
+                    if (currentChar == SingleQuote) { state = EscapingState.InsideSingleQuote; return; }
                     break;
 
                 case EscapingState.InsideDoubleQuote:
-                    if (currentChar == DoubleQuote && previousChar != Backtick) { state = EscapingState.OutsideQuotes; return; }
+                    if (currentChar == DoubleQuote) { state = EscapingState.OutsideQuotes; return; }
                     break;
 
                 case EscapingState.InsideSingleQuote:
@@ -129,6 +130,8 @@ namespace PowerShellScriptRunner
 
         private bool NeedsEscapeOutsideQuotes()
         {
+            // A colon that ends a parameter name binds the value to it, so "-key:value" stays as typed.
+            if (currentChar == ':' && Regex.IsMatch(escapedParameters.ToString(), @"(^|\s)-\w+$")) { return false; }
             if (CharsToEscapeOutsideQuotes.Contains(currentChar)) { return true; }
             // Only the second hyphen of a pair is escaped: "--x" becomes "-`-x", while a lone
             // "-key" stays a named parameter.

@@ -40,6 +40,17 @@ namespace ScriptRunner.Tests
         }
 
         [Fact]
+        public void EscapedQuotesAndColonsBindLiteralValuesAndRunNothingElse()
+        {
+            var script = Script("values.ps1", "param([string]$A, [string]$B)\nWrite-Output \"A=[$A] B=[$B]\"");
+            var (code, output) = Run("-script=" + script, "-params=-A x`\"a\"; Write-Output INJECTED1");
+            Assert.Equal(0, code);
+            Assert.Equal("A=[x`a;] B=[Write-Output]", output.Trim());
+            (code, output) = Run("-script=" + script, "-params=-A:\"x y\" -B:z");
+            Assert.Equal("A=[x y] B=[z]", output.Trim());
+        }
+
+        [Fact]
         public void UnescapedParametersAreEvaluated()
         {
             var script = Script("name.ps1", "param([string]$Name)\nWrite-Output \"Name=$Name\"");
