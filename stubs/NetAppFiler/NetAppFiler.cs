@@ -76,6 +76,13 @@ namespace NetAppFiler
             {
                 return Iterate(call, perfObject.Elements("instance-data").Select(i => new XElement("instance-info", i.Element("name"), i.Element("uuid"))));
             }
+            if (api == "aggr-check-spare-low")
+            {
+                var node = (string)call.Element(Name(call, "node"));
+                var spares = _data.Elements("iter").Single(i => (string)i.Attribute("name") == "aggr-spare-get-iter")
+                    .Elements().Count(d => (string)d.Element("original-owner") == node);
+                return Passed(new XElement("is-spare-low", spares < (int)_data.Element("min-spare-count") ? "true" : "false"));
+            }
             var iter = _data.Elements("iter").FirstOrDefault(i => (string)i.Attribute("name") == api);
             if (iter != null)
             {

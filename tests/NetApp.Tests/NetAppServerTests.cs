@@ -48,10 +48,12 @@ namespace NetAppTests
             Assert.Equal("cluster1-02", system["node"]);
             Assert.Equal("1", system["env-failed-fan-count"]);
             Assert.Equal("87", system["cpu_busy"]);
-            Assert.Equal("false", system["spareDisks"]);
+            Assert.Equal("true", system["spareDisks"]);
             Assert.Equal("1", system["spare-disk-count"]);
             Assert.Equal("1000000000", system["spare-disk-size"]);
-            Assert.Equal("3000000000", server.getSystemCounter("node-uuid-01")["spare-disk-size"]);
+            system = server.getSystemCounter("node-uuid-01");
+            Assert.Equal("false", system["spareDisks"]);
+            Assert.Equal("3000000000", system["spare-disk-size"]);
 
             var aggregate = server.getAggrCounter("aggr-uuid-2");
             Assert.Equal("aggr2", aggregate["aggregate-name"]);
