@@ -11,8 +11,9 @@ namespace Lordalix.Logging
     {
         public static void ConfigureFileAppender(string logFile, log4net.Core.Level level)
         {
-            // BasicConfigurator adds this appender to the root; constructing a second Logger adds
-            // another appender, so messages can be written more than once.
+            // BasicConfigurator adds this appender to the root, so the appenders of an earlier
+            // Logger are closed and removed first: only the newest path and level stay active.
+            log4net.LogManager.ResetConfiguration();
             log4net.Config.BasicConfigurator.Configure(GetFileAppender(logFile, level));
             ((Hierarchy)log4net.LogManager.GetRepository()).Root.Level = log4net.Core.Level.All;
         }

@@ -13,12 +13,14 @@ namespace LordalixTests
             new Logger(errorLog, false).Debug("first debug");
             new Logger().Error("first error");
             var debugLog = Path.GetTempFileName();
+            new Logger(debugLog);
             new Logger(debugLog).Debug("second debug");
+            new Logger().Error("second error");
 
             var errors = File.ReadAllText(errorLog);
             Assert.Contains("[ERROR] - first error", errors);
-            Assert.DoesNotContain("debug", errors);
-            Assert.Contains("[DEBUG] - second debug", File.ReadAllText(debugLog));
+            Assert.DoesNotContain("second", errors);
+            Assert.Equal(2, File.ReadAllLines(debugLog).Length);
         }
     }
 }
