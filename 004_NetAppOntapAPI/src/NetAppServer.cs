@@ -82,7 +82,8 @@ namespace NetAppOntapAPI
                     if (logging) Log.Error($"Authentication failed: {e.Message}");
                     throw;
                 }
-                catch (Exception e)
+                catch (System.Net.WebException e) when (e.Status == System.Net.WebExceptionStatus.SecureChannelFailure
+                                                        || e.Status == System.Net.WebExceptionStatus.SendFailure)
                 {
                     if (logging)
                         Log.Debug($"Failed to setup connection: {e.Message}");
@@ -95,7 +96,7 @@ namespace NetAppOntapAPI
                 }
             }
 
-            Log.Debug($"Ontapi: {GetAPIVersion()}");
+            if (logging) Log.Debug($"Ontapi: {GetAPIVersion()}");
         }
 
         public void Connect(string host, int port, string user, string password, bool protocol, int timeout)
@@ -401,7 +402,7 @@ namespace NetAppOntapAPI
 
             foreach (var element in mirrors.GetChildren())
             {
-                details.Add(element.GetChildByName("source-location").GetContent(), 
+                details.Add(element.GetChildByName("destination-location").GetContent(), 
                     element.GetChildByName("relationship-id").GetContent());
             }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using Lordalix.Logging;
 using NetApp.Manage;
 using NetAppOntapAPI;
@@ -24,7 +25,8 @@ namespace NetAppTests
         [Fact]
         public void ConnectsAndReadsVersions()
         {
-            var server = Connect();
+            Logger none = null;
+            var server = new NetAppServer("127.0.0.1", _filer.Port, FilerFixture.User, FilerFixture.Password, false, 10, ref none);
             Assert.StartsWith("NetApp Release 9.8P4", server.getVersion()["version"]);
             Assert.Equal("1.180", server.GetAPIVersion());
         }
@@ -73,7 +75,9 @@ namespace NetAppTests
             var snapshots = server.getVolumeSnapshots("vol-uuid-1");
             Assert.Equal(2, snapshots.Count);
             Assert.Equal("snap-uuid-2", snapshots["daily.2021-04-21_0010"]);
-            Assert.Equal("sm-broken", server.GetSnapMirrors()["svm1:vol_logs"]);
+            var mirrors = server.GetSnapMirrors();
+            Assert.Equal(3, mirrors.Count);
+            Assert.Equal("sm-broken", mirrors["svm2:vol_data_vault"]);
         }
 
         [Fact]
@@ -107,6 +111,9 @@ namespace NetAppTests
         public void ConnectionErrors()
         {
             Assert.Throws<NaAuthException>(() => Connect("wrong"));
+            Assert.Equal(WebExceptionStatus.ConnectFailure, Assert.Throws<WebException>(() =>
+                new NetAppServer("127.0.0.1", FilerFixture.FreePort(), FilerFixture.User, FilerFixture.Password, false, 10, ref _log)).Status);
+            Assert.Equal(SecurityProtocolType.Tls12, ServicePointManager.SecurityProtocol);
             Assert.Equal("Failed opening connection to Filer, check TLS settings",
                 Assert.Throws<Exception>(() => Connect(https: true)).Message);
         }

@@ -68,7 +68,7 @@ namespace NetAppTests
         [Fact]
         public void ClosedPortIsAnError()
         {
-            Assert.Equal("<prtg><error>1</error><text>Error: Failed opening connection to Filer, check TLS settings</text></prtg>",
+            Assert.Equal("<prtg><error>1</error><text>Error: Error: ConnectFailure (Connection refused)</text></prtg>",
                 Run($"-id=sm-healthy -port={FilerFixture.FreePort()}"));
         }
     }
