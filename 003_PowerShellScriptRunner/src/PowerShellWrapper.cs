@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Management.Automation;
+using System.Management.Automation.Language;
 
 
 namespace PowerShellScriptRunner
@@ -80,16 +81,14 @@ namespace PowerShellScriptRunner
         }
 
         /// <summary>
-        /// Only spaces and parentheses are escaped, so the path is used as a bare command. "C:\My
-        /// (x)\a.ps1" becomes "C:\My` `(x`)\a.ps1".
+        /// The full path is called as a single-quoted literal, so no character in it is read as
+        /// code. "C:\My (x)\it's.ps1" becomes "& 'C:\My (x)\it''s.ps1'".
         /// </summary>
         private static string GetPsEscapedPath(string scriptPath)
         {
-            scriptPath = scriptPath.Replace(" ", "` ");
-            scriptPath = scriptPath.Replace("(", "`(");
-            scriptPath = scriptPath.Replace(")", "`)");
+            scriptPath = CodeGeneration.EscapeSingleQuotedStringContent(Path.GetFullPath(scriptPath));
 
-            return scriptPath;
+            return "& '" + scriptPath + "'";
         }
 
         private static string GetPsEscapedParameter(string parameters)

@@ -18,7 +18,7 @@ namespace ScriptRunner.Tests
 
         private static (int code, string output) Run(params string[] args)
         {
-            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Dir };
             info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ScriptRunner.dll"));
             foreach (var arg in args) info.ArgumentList.Add(arg);
             using var process = Process.Start(info);
@@ -30,13 +30,13 @@ namespace ScriptRunner.Tests
         [Fact]
         public void RunsScriptWithEscapedParametersAndReturnsItsExitCode()
         {
-            var script = Script("echo (1).ps1", "param([string]$Name, [int]$Code)\nWrite-Output \"Name=$Name\"\nWrite-Warning 'careful'\nexit $Code");
+            var script = Script("echo (1) it's & $x;.ps1", "param([string]$Name, [int]$Code)\nWrite-Output \"Name=$Name\"\nWrite-Warning 'careful'\nexit $Code");
             var log = Path.Combine(Dir, "debug.log");
-            var (code, output) = Run("-script=" + script, "-params=-Name a;b$c(1+2) -Code 3", "-debug=" + log);
+            var (code, output) = Run("-script=" + Path.GetFileName(script), "-params=-Name a;b$c(1+2) -Code 3", "-debug=" + log);
             Assert.Equal(3, code);
             Assert.Contains("Name=a;b$c(1+2)", output);
             Assert.Contains("careful", output);
-            Assert.Contains("Escaped Script Path: " + script.Replace(" ", "` ").Replace("(", "`(").Replace(")", "`)"), File.ReadAllText(log));
+            Assert.Contains("Escaped Script Path: & '" + script.Replace("'", "''") + "'", File.ReadAllText(log));
         }
 
         [Fact]
