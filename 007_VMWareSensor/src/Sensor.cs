@@ -395,10 +395,10 @@ namespace VMWareSensor
 
                     DateTime time = _service.CurrentTime(_svcRef);
                     // Query validity
-                    DateTime values = time.Subtract(new TimeSpan(0, 0, 20));
+                    DateTime values = time.Subtract(new TimeSpan(0, 0, _interval));
                     LogMessageToFile("PrintEntityCounters_retrievedServerTime");
 
-                    int intervalID = 20;
+                    int intervalID = _interval;
                     PerfMetricId[] Ids = _service.QueryAvailablePerfMetric(perfManager, vmor, values, false, time, false, intervalID, true);
                     LogMessageToFile("PrintEntityCounters_retrievedAvailablePerfMetrics");
                                     
@@ -408,7 +408,7 @@ namespace VMWareSensor
                        pkgColdPerfSpec.metricId = Ids;
                        pkgColdPerfSpec.maxSample = 1;
                        pkgColdPerfSpec.maxSampleSpecified = true;                        
-                       pkgColdPerfSpec.intervalId = 20;
+                       pkgColdPerfSpec.intervalId = intervalID;
                        pkgColdPerfSpec.intervalIdSpecified = true;
                        PerfQuerySpec[] querySpec = { pkgColdPerfSpec };
                        // Does the vm reference exist?
@@ -664,7 +664,9 @@ namespace VMWareSensor
                     break;
             }
 
-            if (_alarm == "warn")
+            // -a=warn is for a powered-off or suspended machine: channels carry the warning tag only
+            // while the sensor's state is a warning, not for a running machine.
+            if (_alarm == "warn" && iExitCode == 1)
             {
                 warntag = "\t\t\t<warning>1</warning>";
             }
@@ -977,7 +979,7 @@ namespace VMWareSensor
                     }
                 }
             } catch (Exception exc) {
-                return vals;
+                throw;
             }
             return vals;
         }
@@ -1254,7 +1256,7 @@ namespace VMWareSensor
                     if (vmor != null)
                     {
                         vmsnames.Add("<result>" + Environment.NewLine +
-                            "<name>" + vmname + "</name>" + Environment.NewLine +
+                            "<name>" + System.Security.SecurityElement.Escape(vmname) + "</name>" + Environment.NewLine +
                             "<id>" + vmor.Value + "</id>" + Environment.NewLine +
                             "</result>" + Environment.NewLine);
                     }

@@ -59,6 +59,7 @@ namespace VMWareSensorTests
             Assert.Equal(13, xml.Split(new[] { "<result>" }, StringSplitOptions.None).Length);
             Assert.EndsWith("<text>OK</text></prtg>", xml);
             Assert.Equal((code, xml), Run(VCenter + " -o=4211a1b2-0000-0000-0000-000000000021"));
+            Assert.Equal((code, xml), Run(VCenter + " -m=vm-21 -a=warn"));
         }
 
         [Fact]
