@@ -668,7 +668,11 @@ namespace SQLSensorAdv
                         catch { }
 
                         if (usewindowsauth)
+                        {
                             sb1.PersistSecurityInfo = true;
+                            // "/" logs on with the (impersonated) operating system account
+                            sb1.UserID = "/";
+                        }
                         else
                         {
                             sb1.UserID = (domain != string.Empty ? domain + "\\" : "") + dbuser;

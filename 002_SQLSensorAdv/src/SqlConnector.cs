@@ -136,6 +136,7 @@ namespace SQLSensorAdv
                     try
                     {
                         // can we maybe create the channels from the old definition pars?
+                        channelDefs.Clear();
                         CheckParam(pars, "channelnames");
                         CheckParam(pars, "selectors");
                         CheckParam(pars, "units");
@@ -298,7 +299,7 @@ namespace SQLSensorAdv
                                     bool found = false;
                                     selectedValue = null;
                                     foreach (var dataTable in Data)
-                                        for (int row = 0; row < dataTable.Rows.Count; row++)
+                                        for (int row = 0; !found && row < dataTable.Rows.Count; row++)
                                             if (dataTable.Rows[row][0].ToString().Equals(definition))
                                             {
                                                 found = true;
@@ -495,7 +496,8 @@ namespace SQLSensorAdv
                     if (impersonate)
                     {
                         orclBuilder.PersistSecurityInfo = true;
-
+                        // "/" logs on with the (impersonated) operating system account
+                        orclBuilder.UserID = "/";
                     }
                     else
                     {
@@ -588,6 +590,9 @@ namespace SQLSensorAdv
                     CheckParam(pars, "connectionstring");
                     conStrBuilder = new DbConnectionStringBuilder();
                     conStrBuilder.ConnectionString = pars["connectionstring"];
+                    // the credentials stand in the connection string: its password is masked in the log
+                    if (conStrBuilder.TryGetValue("password", out var adoPassword) || conStrBuilder.TryGetValue("pwd", out adoPassword))
+                        password = adoPassword.ToString();
 
                     // this adapter is designed for OLE DB
                     adapter = new System.Data.OleDb.OleDbDataAdapter();
@@ -729,8 +734,9 @@ namespace SQLSensorAdv
                         }
                         catch (Exception ex)
                         {
-                            // I can handle that.
+                            // a declared parameter that can't be created fails the query
                             Log.Error("Handled Exception:", ex);
+                            throw;
                         }
 
                         continue;
@@ -913,7 +919,7 @@ namespace SQLSensorAdv
 
         private void LogParameters(IReadOnlyDictionary<string, string> pars)
         {
-            List<string> masked = new List<string> { "dbpass", "dbuser" };
+            List<string> masked = new List<string> { "dbpass", "dbuser", "connectionstring" };
             var msg = "Input Parameters:\n";
             foreach (string key in pars.Keys)
             {

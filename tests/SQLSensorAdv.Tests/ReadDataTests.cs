@@ -19,6 +19,8 @@ namespace SQLSensorAdvTests
             Assert.Contains("<result><channel>Id 1</channel><value>1</value></result>"
                 + "<result><channel>Id 2</channel><value>2.5</value><float>1</float><Mode>Difference</Mode></result>"
                 + "<text>state: fine</text>", xml);
+            Run(PostgreSQL, "-server=ADOSQL", "-connectionstring=Data Source=db;User Id=sa;Password=s3cret", "-writefile=" + log);
+            Assert.DoesNotContain("s3cret", File.ReadAllText(log));
         }
 
         [Fact]
