@@ -20,6 +20,7 @@ namespace LordalixTests
             var errors = File.ReadAllText(errorLog);
             Assert.Contains("[ERROR] - first error", errors);
             Assert.DoesNotContain("second", errors);
+            Assert.Contains("[DEBUG] - second debug", File.ReadAllText(debugLog));
             Assert.Equal(2, File.ReadAllLines(debugLog).Length);
         }
     }
