@@ -48,7 +48,7 @@ namespace VMWareSensor
             pkgColdPerfSpec.entity = mor;
             pkgColdPerfSpec.metricId = Ids;
             pkgColdPerfSpec.maxSample = 1;
-            pkgColdPerfSpec.maxSampleSpecified = true; ;
+            pkgColdPerfSpec.maxSampleSpecified = true;
             pkgColdPerfSpec.intervalId = intervalID;
             pkgColdPerfSpec.intervalIdSpecified = true;
             if (mor != null)
@@ -206,14 +206,13 @@ namespace VMWareSensor
                     "</result>" + refreshtag;
             if (entityType.Equals("HostSystem"))
             {
-                string dummyxml2 = dummyxml + "\t<result>" + refreshtag +
+                dummyxml += "\t<result>" + refreshtag +
                      "<channel>Power</channel>" + refreshtag +
                      "<unit>Custom</unit>" + refreshtag +
                      "<CustomUnit>watt</CustomUnit>" + refreshtag +
                      "<float>0</float>" + refreshtag +
                      "<value>0</value>" + refreshtag +
                      "</result>" + refreshtag;
-                dummyxml = dummyxml2;
             }
            return dummyxml;
         }
@@ -372,7 +371,7 @@ namespace VMWareSensor
                     {  
                         if (!(entityType.Equals("VirtualMachine")&& stats[i]== "power"))
                         { 
-                           PerfCounterInfo pci = (PerfCounterInfo)pcis[j];
+                           PerfCounterInfo pci = pcis[j];
                            key = pci.key;                       
                            htPerfCounters.Add(key, pci.groupInfo.key + "." + pci.nameInfo.key);
                            htCounterUnits.Add(key, pci.unitInfo.key);
@@ -395,11 +394,11 @@ namespace VMWareSensor
 
                     DateTime time = _service.CurrentTime(_svcRef);
                     // Query validity
-                    DateTime values = time.Subtract(new TimeSpan(0, 0, _interval));
+                    DateTime beginTime = time.Subtract(new TimeSpan(0, 0, _interval));
                     LogMessageToFile("PrintEntityCounters_retrievedServerTime");
 
                     int intervalID = _interval;
-                    PerfMetricId[] Ids = _service.QueryAvailablePerfMetric(perfManager, vmor, values, false, time, false, intervalID, true);
+                    PerfMetricId[] Ids = _service.QueryAvailablePerfMetric(perfManager, vmor, beginTime, false, time, false, intervalID, true);
                     LogMessageToFile("PrintEntityCounters_retrievedAvailablePerfMetrics");
                                     
                     if (Ids != null && Ids.Length > 0)
@@ -425,15 +424,13 @@ namespace VMWareSensor
                                 moid = _moid;
                             }
                             if (moid == _moid && pkgColdPerfSpec.entity != null) {
-                                PerfEntityMetricBase[] pValues = null;
-                                pValues = (PerfEntityMetricBase[])
-                                            _service.QueryPerf(perfManager, querySpec);
+                                PerfEntityMetricBase[] pValues = _service.QueryPerf(perfManager, querySpec);
                                 if (pValues != null && pValues.Length > 0)
                                 {
                                     for (int e = 0; e < pValues.Length; ++e)
                                     {
-                                        PerfEntityMetric y = (PerfEntityMetric)pValues[e];
-                                        PerfMetricSeries[] pmsv = y.value;
+                                        PerfEntityMetric metric = (PerfEntityMetric)pValues[e];
+                                        PerfMetricSeries[] pmsv = metric.value;
                                         if (pmsv != null)
                                         {
                                             Dictionary<string, string> channels = new Dictionary<string, string>();                                            
@@ -442,24 +439,24 @@ namespace VMWareSensor
                                                 bool isMetric = false;
                                                 for (int pms = 0; pms < pmsv.Length; pms++)
                                                 {
-                                                    PerfMetricIntSeries vached = (PerfMetricIntSeries)pmsv[pms];
-                                                    Int64[] charlie = vached.value;
-                                                    for (int mooch = 0; mooch < charlie.Length; mooch++)
+                                                    PerfMetricIntSeries series = (PerfMetricIntSeries)pmsv[pms];
+                                                    Int64[] samples = series.value;
+                                                    for (int sample = 0; sample < samples.Length; sample++)
                                                     {
-                                                        string instanceName = vached.id.instance;
-                                                        string sValue = charlie[mooch].ToString();
-                                                        counter = vached.id.counterId;
+                                                        string instanceName = series.id.instance;
+                                                        string sValue = samples[sample].ToString();
+                                                        counter = series.id.counterId;
                                                         //Match counter with the selected performance counter
                                                         if (Convert.ToInt32(de.Key) == counter)
                                                         {
                                                             if (!de.Value.ToString().StartsWith("net.") || instanceName.Length <= 0)
                                                             {
                                                                 isMetric = true;
-                                                                string counterName = getPerformenceCounter(htPerfCounters[(object)counter].ToString());
+                                                                string counterName = getPerformenceCounter(htPerfCounters[counter].ToString());
                                                                 LogMessageToFile("PrintEntityCounters_retrievedDedicatedPerformanceCounter");
                                                                 if (counterName == null)
                                                                 {
-                                                                    counterName = htPerfCounters[(object)counter].ToString();
+                                                                    counterName = htPerfCounters[counter].ToString();
                                                                 }
                                                                 int isFloat;
                                                                                                                                 
@@ -474,11 +471,11 @@ namespace VMWareSensor
                                                                         rVal = Convert.ToInt32(vms.runtime.maxCpuUsage);
                                                                         if (rVal == 0)
                                                                         {
-                                                                            double no = Convert.ToInt32(vms.config.numCpu);
+                                                                            double numCpu = Convert.ToInt32(vms.config.numCpu);
                                                                             ManagedObjectReference vmhostmor = vms.runtime.host;
-                                                                            object[] hr = getProperties(vmhostmor, new string[] { "summary.hardware.cpuMhz" });                                                                            
-                                                                            double hardware = Convert.ToInt32(hr[0]);
-                                                                            rVal = no * hardware;
+                                                                            object[] hostCpuMhz = getProperties(vmhostmor, new string[] { "summary.hardware.cpuMhz" });                                                                            
+                                                                            double hardware = Convert.ToInt32(hostCpuMhz[0]);
+                                                                            rVal = numCpu * hardware;
 
                                                                         }
                                                                         LogMessageToFile("PrintEntityCounters_calculatedCpuUsage");
@@ -493,26 +490,25 @@ namespace VMWareSensor
                                                                     }
                                                                     else
                                                                     {
-                                                                        rVal = charlie[mooch];
+                                                                        rVal = samples[sample];
                                                                     }
                                                                     double dat = cpuValue / (rVal / 100.0);
                                                                     dat = Math.Round(dat, 2);                                                                    
-                                                                    sValue =  dat.ToString((IFormatProvider)new CultureInfo("en-US"));
+                                                                    sValue =  dat.ToString(new CultureInfo("en-US"));
                                                                     isFloat = 1;
                                                                 }
                                                                 else if (de.Value.ToString() == "mem.consumed") {
                                                                     if (entityType.Equals("VirtualMachine"))
                                                                     {
                                                                         VirtualMachineConfigSummary vmcfgsumm = (VirtualMachineConfigSummary)getProperties(pkgColdPerfSpec.entity, new string[] { "summary.config" })[0];
-                                                                        long dd = vmcfgsumm.memorySizeMB;
-                                                                        double dat = charlie[mooch] / ((float)dd * 10.24);
+                                                                        long memorySizeMB = vmcfgsumm.memorySizeMB;
+                                                                        double dat = samples[sample] / ((float)memorySizeMB * 10.24);
                                                                         dat = Math.Round(dat, 2);
-                                                                        string mem = String.Empty;
-                                                                        mem = "\t<result>" + Environment.NewLine +
+                                                                        string mem = "\t<result>" + Environment.NewLine +
                                                                                    "		<channel>Memory consumed (Percent)</channel>" + Environment.NewLine +
                                                                                     "		<unit>Percent</unit>" + Environment.NewLine +
                                                                                     "		<float>1</float>" + Environment.NewLine +
-                                                                                    "		<value>" + dat.ToString((IFormatProvider)new CultureInfo("en-US")) + "</value>" + Environment.NewLine +
+                                                                                    "		<value>" + dat.ToString(new CultureInfo("en-US")) + "</value>" + Environment.NewLine +
                                                                                     "	</result>" + Environment.NewLine;
                                                                         channels.Add("Memory consumed (Percent)", mem);
                                                                     }
@@ -520,30 +516,28 @@ namespace VMWareSensor
                                                                     {
                                                                         HostHardwareInfo hhi = (HostHardwareInfo)getProperties(pkgColdPerfSpec.entity, new string[] { "hardware" })[0];
                                                                         long Memsize = hhi.memorySize;
-                                                                        double memval = charlie[mooch] / (Memsize / 100f) * 1024f;
+                                                                        double memval = samples[sample] / (Memsize / 100f) * 1024f;
                                                                         memval = Math.Round(memval, 2);
-                                                                        string mem = string.Empty;
-                                                                       
-                                                                        mem = "\t<result>" + Environment.NewLine +
+                                                                        string mem = "\t<result>" + Environment.NewLine +
                                                                                     "		<channel>Memory consumed (Percent)</channel>" + Environment.NewLine +
                                                                                      "		<unit>Percent</unit>" + Environment.NewLine +
                                                                                      "		<float>1</float>" + Environment.NewLine +
-                                                                                     "		<value>" + memval.ToString((IFormatProvider)new CultureInfo("en-US")) + "</value>" + Environment.NewLine +
+                                                                                     "		<value>" + memval.ToString(new CultureInfo("en-US")) + "</value>" + Environment.NewLine +
                                                                                      "	</result>" + Environment.NewLine;
                                                                         channels.Add("Memory consumed (Percent)", mem);
                                                                     }
 
-                                                                    sValue = charlie[mooch].ToString();
+                                                                    sValue = samples[sample].ToString();
                                                                     isFloat = 0;
                                                                 }
                                                                 else
                                                                 {
 
-                                                                    sValue = charlie[mooch].ToString();
+                                                                    sValue = samples[sample].ToString();
                                                                     isFloat = 0;
                                                                 }                                                                    
                                                                 
-                                                                channels = translateUnits(channels, counterName, (string)htCounterUnits[(object)counter], sValue, isFloat);
+                                                                channels = translateUnits(channels, counterName, (string)htCounterUnits[counter], sValue, isFloat);
                                                                 LogMessageToFile("PrintEntityCounters_translatedUnits");  
                                                                 
                                                                 break;
@@ -707,22 +701,22 @@ namespace VMWareSensor
             }
             foreach (KeyValuePair<string, string> de in channels)
             {
-                sXmlInput += (string)de.Value;
+                sXmlInput += de.Value;
             }
         }
 
         private static void PrintOutput(int iExitCode)
         {
-            ManagedObjectReference _svcRef = new ManagedObjectReference();
-            ServiceContent _sic = new ServiceContent();
-            _svcRef.type = "ServiceInstance";
-            _svcRef.Value = "ServiceInstance";
+            ManagedObjectReference svcRef = new ManagedObjectReference();
+            ServiceContent svcContent = new ServiceContent();
+            svcRef.type = "ServiceInstance";
+            svcRef.Value = "ServiceInstance";
             try
             {
-                _sic = _service.RetrieveServiceContent(_svcRef);
+                svcContent = _service.RetrieveServiceContent(svcRef);
                 try
                 {
-                    _service.Logout(_sic.sessionManager);
+                    _service.Logout(svcContent.sessionManager);
                 }
                 catch (Exception excep)
                 {
@@ -894,7 +888,7 @@ namespace VMWareSensor
         {
             ManagedObjectReference vmMor = null;
             string [] types = new string[] {"VirtualMachine", "HostSystem"};
-            string uuidFound= string.Empty; ;
+            string uuidFound= string.Empty;
             string uuidGetter= string.Empty;
             foreach (string t in types) {
                 if (t.Equals("VirtualMachine")) {
@@ -952,8 +946,7 @@ namespace VMWareSensor
                 svcRef.Value = "ServiceInstance";
                 ServiceContent svcContent = _service.RetrieveServiceContent(svcRef);
 
-                ObjectContent[] ocs = new ObjectContent[20]; 
-                ocs = _service.RetrieveProperties(svcContent.propertyCollector, new PropertyFilterSpec[] { pfSpec });
+                ObjectContent[] ocs = _service.RetrieveProperties(svcContent.propertyCollector, new PropertyFilterSpec[] { pfSpec });
                 vals = new object[properties.Length];
                 if (ocs != null)
                 {
@@ -986,18 +979,17 @@ namespace VMWareSensor
 
         public ArrayList GetDecendentMoRefs(ManagedObjectReference root, string type)
         {
-            string[][] typeinfo;
-            typeinfo = new string[][]
+            string[][] typeinfo = new string[][]
             {
                 new string[] {type, "name"}
             };
 
             ObjectContent[] ocs = GetContentsRecursively(null, root, typeinfo, true);
-            ArrayList bops = new ArrayList();
+            ArrayList moRefs = new ArrayList();
 
             if (ocs == null || ocs.Length == 0)
             {
-                return bops;
+                return moRefs;
             }
 
             ObjectContent oc = null;
@@ -1016,12 +1008,12 @@ namespace VMWareSensor
                         mName = (string)dps[0].val;
 
                     }
-                    bops.Add(new object[] { mor, mName });
+                    moRefs.Add(new object[] { mor, mName });
                     mName = null;
                 }
 
             }
-            return bops;
+            return moRefs;
         }
 
         public PropertySpec[] BuildPropertySpecArray(string[][] typeinfo)
@@ -1236,10 +1228,7 @@ namespace VMWareSensor
             pfs.objectSet[0].skip = false;
             pfs.objectSet[0].selectSet = selectionSpecs;
 
-            ObjectContent[] ocs;
-            ocs = _service.RetrieveProperties(collector, new PropertyFilterSpec[] { pfs });
-
-            return ocs;
+            return _service.RetrieveProperties(collector, new PropertyFilterSpec[] { pfs });
         }
 
         private void printListofVMOrHostNames(string entityType)
