@@ -106,9 +106,7 @@ namespace PowerShellScriptRunner
             // The final statement always writes one extra object, $LASTEXITCODE or 0, so the last
             // output item is the exit code.
             const string exitCodeCapturing = "if ($LASTEXITCODE -ne $null){ $LASTEXITCODE } else { 0 };";
-            var invokeStatement = (escapedScriptPath + " " + parameters + " " + outputStreamCapturing + exitCodeCapturing);
-
-            return invokeStatement;
+            return escapedScriptPath + " " + parameters + " " + outputStreamCapturing + exitCodeCapturing;
         }
 
         /// <summary>

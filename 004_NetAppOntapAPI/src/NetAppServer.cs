@@ -16,7 +16,7 @@ namespace NetAppOntapAPI
 
         //Connection (TLS) settings
         private readonly List<string> tls = new List<string> {"Tls12", "Tls11", "Tls", "Ssl3"};
-        private int runner = 0;
+        private int tlsIndex = 0;
         private const string AttributesList = "attributes-list";
         private const string InstancesList = "instances";
         public NetAppServer()
@@ -64,21 +64,21 @@ namespace NetAppOntapAPI
             //if TLS Handshake fails set the TLS variable to a less secure one
 
             logging = Log != null;
-            while (runner <= 3 && !connected)
+            while (tlsIndex <= 3 && !connected)
             {
                 try
                 {
-                    if (logging) Log.Debug($"Connection to filer with {tls[runner]}");
+                    if (logging) Log.Debug($"Connection to filer with {tls[tlsIndex]}");
                     Connect(Host, Port, User, Password, Protocol, Timeout);
                     getVersion();
                     if (logging)
-                        Log.Debug($"Connection successful with {tls[runner]}");
+                        Log.Debug($"Connection successful with {tls[tlsIndex]}");
 
                     connected = true;
                 }
                 catch (NaAuthException e)
                 {
-                    runner = 0;
+                    tlsIndex = 0;
                     if (logging) Log.Error($"Authentication failed: {e.Message}");
                     throw;
                 }
@@ -87,12 +87,12 @@ namespace NetAppOntapAPI
                 {
                     if (logging)
                         Log.Debug($"Failed to setup connection: {e.Message}");
-                    runner++;
-                    if (logging) Log.Debug($"Changing TLS version to {tls[runner]}");
+                    tlsIndex++;
+                    if (logging) Log.Debug($"Changing TLS version to {tls[tlsIndex]}");
                 }
                 finally
                 {
-                    if (runner > 3) throw new Exception("Failed opening connection to Filer, check TLS settings");
+                    if (tlsIndex > 3) throw new Exception("Failed opening connection to Filer, check TLS settings");
                 }
             }
 
@@ -101,7 +101,7 @@ namespace NetAppOntapAPI
 
         public void Connect(string host, int port, string user, string password, bool protocol, int timeout)
         {
-            switch (tls[runner])
+            switch (tls[tlsIndex])
             {
                 case "Tls12":
                     System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
@@ -203,36 +203,28 @@ namespace NetAppOntapAPI
         {
             var prox = API.GetSystemVersion();
             var result = Invoke(prox, AttributesList);
-            Dictionary<string, string> attr_dic;
-            attr_dic = API.convertToDictionary(result, API.CounterClass.Version);
-            return attr_dic;
+            return API.convertToDictionary(result, API.CounterClass.Version);
         }
 
         public Dictionary<string, string> getAPIVersion()
         {
             var prox = API.GetOntapiVersion();
             var result = Invoke(prox, AttributesList);
-            Dictionary<string, string> attr_dic;
-            attr_dic = API.convertToDictionary(result, API.CounterClass.API);
-            return attr_dic;
+            return API.convertToDictionary(result, API.CounterClass.API);
         }
 
         public Dictionary<string, string> getDiskCounter(string uuid)
         {
             var proxy = API.GetPerfObj(API.NetAppObjects.Disk, uuid);
             var result = Invoke(proxy, AttributesList);
-            Dictionary<string, string> attr_dic;
-            attr_dic = API.convertToDictionary(result, API.CounterClass.Instance);
-            return attr_dic;
+            return API.convertToDictionary(result, API.CounterClass.Instance);
         }
 
         public Dictionary<string, string> getIOCounter(string uuid)
         {
             var proxy = API.GetPerfObj(API.NetAppObjects.IO, uuid);
             var result = Invoke(proxy, AttributesList);
-            Dictionary<string, string> attr_dic;
-            attr_dic = API.convertToDictionary(result, API.CounterClass.Instance);
-            return attr_dic;
+            return API.convertToDictionary(result, API.CounterClass.Instance);
         }
 
         public Dictionary<string, string> getSystemCounter(string uuid)
@@ -265,10 +257,8 @@ namespace NetAppOntapAPI
             var result = Invoke(prox, AttributesList);
             var prox_details = API.GetAggregate(uuid);
             var result_details = Invoke(prox_details, AttributesList);
-            Dictionary<string, string> counter;
-            counter = API.convertToDictionary(result, API.CounterClass.Instance);
-            Dictionary<string, string> attr_dic;
-            attr_dic = API.convertToDictionary(result_details, API.CounterClass.Aggregate, uuid);
+            Dictionary<string, string> counter = API.convertToDictionary(result, API.CounterClass.Instance);
+            Dictionary<string, string> attr_dic = API.convertToDictionary(result_details, API.CounterClass.Aggregate, uuid);
             counter.ToList().ForEach(x => attr_dic.Add(x.Key, x.Value));
             return attr_dic;
         }
@@ -277,18 +267,14 @@ namespace NetAppOntapAPI
         {
             var prox = API.GetPerfObj(API.NetAppObjects.Nic, uuid);
             var result = Invoke(prox, AttributesList);
-            Dictionary<string, string> attr_dic;
-            attr_dic = API.convertToDictionary(result, API.CounterClass.Instance);
-            return attr_dic;
+            return API.convertToDictionary(result, API.CounterClass.Instance);
         }
 
         public Dictionary<string, string> getInstances(API.NetAppObjects obj)
         {
             var prox = API.ListPerfObj(obj);
             var result = Invoke(prox, AttributesList);
-            Dictionary<string, string> attr_dic;
-            attr_dic = API.convertToDictionary(result, API.CounterClass.Nic);
-            return attr_dic;
+            return API.convertToDictionary(result, API.CounterClass.Nic);
         }
 
         public Dictionary<string, string> getVolumeCounter(string uuid)
@@ -297,17 +283,14 @@ namespace NetAppOntapAPI
             var result_details = Invoke(prox_details, AttributesList);
             var num_of_records = result_details.GetChildContent("num-records");
             if (num_of_records.Equals("0")) throw new NaApiFailedException("Wrong UUID: To continue monitoring, please create this sensor anew.");
-            Dictionary<string, string> counter_vol;
-            counter_vol = API.convertToDictionary(result_details, API.CounterClass.Details);
-            return counter_vol;
+            return API.convertToDictionary(result_details, API.CounterClass.Details);
         }
 
         public Dictionary<string, string> getVolumes()
         {
             var prox_details = API.GetVolume("*");
             var result_details = Invoke(prox_details, AttributesList);
-            var counter_vol = API.convertToDictionary(result_details, API.CounterClass.Volume);
-            return counter_vol;
+            return API.convertToDictionary(result_details, API.CounterClass.Volume);
         }
 
         public Dictionary<string, string> getLunCounter(string uuid)
@@ -334,25 +317,21 @@ namespace NetAppOntapAPI
             var prox_details = API.GetLuns("*");
             var result_details = Invoke(prox_details, AttributesList);
             if (result_details.GetChildContent("num-records").Equals("0")) return new Dictionary<string, string>();
-            var counter_lun = API.convertToDictionary(result_details, API.CounterClass.Lun);
-            return counter_lun;
+            return API.convertToDictionary(result_details, API.CounterClass.Lun);
         }
 
         public Dictionary<string, string> getLifCounter(string uuid)
         {
             var prox = API.GetPerfObj(API.NetAppObjects.Lif, uuid);
             var result = Invoke(prox, AttributesList);
-            Dictionary<string, string> attr_dic;
-            attr_dic = API.convertToDictionary(result, API.CounterClass.Instance);
-            return attr_dic;
+            return API.convertToDictionary(result, API.CounterClass.Instance);
         }
 
         public Dictionary<string, string> getVolumeSnapshots(string volumeUUID)
         {
             var proxy = API.GetVolumeSnapshots(volumeUUID);
             var result = Invoke(proxy, AttributesList);
-            var counter_snapshot = API.convertToDictionary(result, API.CounterClass.Snapshot);
-            return counter_snapshot;
+            return API.convertToDictionary(result, API.CounterClass.Snapshot);
         }
 
         public Dictionary <string, string> GetSnapMirrorInfo(string relationshipID)
